@@ -5,6 +5,8 @@ using System.Text;
 using System.Windows.Forms;
 using System.Reflection;
 using System.Diagnostics;
+using System.Configuration;
+using System.Globalization;
 
 namespace MultiDevice
 {
@@ -147,6 +149,7 @@ namespace MultiDevice
                     if (Devices[v].Host_Name == buf_split[1])
                         break;
                 Read_Power(v, 3);
+                Received = true;
                 return;
             }
 
@@ -217,7 +220,7 @@ namespace MultiDevice
 
                 string temp;
                 temp = buf_split[24].Remove(buf_split[24].Length - 2);
-                Devices[v].Temperatur = Convert.ToSingle(temp.Replace(".", ","));
+                Devices[v].Temperatur = Convert.ToSingle(temp, CultureInfo.InvariantCulture);
                 Devices[v].FirmWare = buf_split[25];
 
                 if (buf_split.Length > 26)
@@ -236,9 +239,9 @@ namespace MultiDevice
                     if (buf_split[buf_split.Length - 6] == "s")
                     {
                         Devices[v].Sensor_1_Ready = true;
-                        Devices[v].Sensor_1_Temperature = Convert.ToSingle(buf_split[buf_split.Length - 5].Replace(".", ","));
-                        Devices[v].Sensor_1_Humidity = Convert.ToSingle(buf_split[buf_split.Length - 4].Replace(".", ","));
-                        Devices[v].Sensor_1_Brightness = Convert.ToUInt16(buf_split[buf_split.Length - 3].Replace(".", ","));
+                        Devices[v].Sensor_1_Temperature = Convert.ToSingle(buf_split[buf_split.Length - 5], CultureInfo.InvariantCulture);
+                        Devices[v].Sensor_1_Humidity = Convert.ToSingle(buf_split[buf_split.Length - 4], CultureInfo.InvariantCulture);
+                        Devices[v].Sensor_1_Brightness = Convert.ToUInt16(buf_split[buf_split.Length - 3], CultureInfo.InvariantCulture);
                     }
 
                     Devices[v].XOR_USER_Password = false;
@@ -254,18 +257,18 @@ namespace MultiDevice
         }
         public void Read_Power(byte idx, int start)
         {
-            Devices[idx].VoltageRMS = Convert.ToSingle(buf_split[start + 0].Replace(".", ","));
-            Devices[idx].CurrentRMS = Convert.ToSingle(buf_split[start + 1].Replace(".", ","));
-            Devices[idx].LineFrequency = Convert.ToSingle(buf_split[start + 2].Replace(".", ","));
-            Devices[idx].ActivePower = Convert.ToSingle(buf_split[start + 3].Replace(".", ","));
-            Devices[idx].ApparentPower = Convert.ToSingle(buf_split[start + 4].Replace(".", ","));
-            Devices[idx].ReactivePower = Convert.ToSingle(buf_split[start + 5].Replace(".", ","));
-            Devices[idx].PowerFactor = Convert.ToSingle(buf_split[start + 6].Replace(".", ","));
+            Devices[idx].VoltageRMS = Convert.ToSingle(buf_split[start + 0], CultureInfo.InvariantCulture);
+            Devices[idx].CurrentRMS = Convert.ToSingle(buf_split[start + 1], CultureInfo.InvariantCulture);
+            Devices[idx].LineFrequency = Convert.ToSingle(buf_split[start + 2], CultureInfo.InvariantCulture);
+            Devices[idx].ActivePower = Convert.ToSingle(buf_split[start + 3], CultureInfo.InvariantCulture);
+            Devices[idx].ApparentPower = Convert.ToSingle(buf_split[start + 4], CultureInfo.InvariantCulture);
+            Devices[idx].ReactivePower = Convert.ToSingle(buf_split[start + 5], CultureInfo.InvariantCulture);
+            Devices[idx].PowerFactor = Convert.ToSingle(buf_split[start + 6], CultureInfo.InvariantCulture);
         }
         public void Send_Ask(int SenderPort, string command)
         {
             UdpClient udpClient = new UdpClient();
-            IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Broadcast, SenderPort);
+            IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Parse(ConfigurationManager.AppSettings["AskAddress"]), SenderPort);
             Byte[] Sendbuf = Encoding.ASCII.GetBytes(command);
             udpClient.Send(Sendbuf, Sendbuf.Length, iPEndPoint);
             udpClient.Close();
