@@ -10,7 +10,7 @@ namespace MultiDevice
         internal DataGridView Grid = new DataGridView();
         internal TextBox User = new TextBox();
         internal TextBox Password = new TextBox();
-        internal Label NoPass_Label = new Label();
+        Label NoPass_Label = new Label();
         Timer Refresh_Timer = new Timer();
 
         public Form1()
@@ -114,7 +114,7 @@ namespace MultiDevice
             return UDP.Devices[v].XOR_USER_Password ? "⌘" : "";
         }
 
-        internal void Switch_Socket(int v, int socket)
+        void Switch_Socket(int v, int socket)
         {
             string command = UDP.Sockets[socket - 1 + v * 8].Socket_State ? "Sw_off" : "Sw_on";
             udp.Switch(75, UDP.Devices[v].IP, command, socket, Logins[v].User, Logins[v].Password, Encrypt(v));
