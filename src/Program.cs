@@ -172,8 +172,11 @@ namespace MultiDevice
                 }
             }
 
+            if (New_v && Devices[v].Host_Name != null)
+                return;
+
             if (New_v)
-                Debug.WriteLine(receivedString);
+                Debug.WriteLine(Encoding.UTF8.GetString(receivedString));
 
             Received = true;
 
@@ -322,7 +325,7 @@ namespace MultiDevice
             var result = new StringBuilder();
 
             for (int c = 0; c < text.Length; c++)
-                result.Append((char)(text[c] ^ key[c % key.Length]));
+                result.Append(key.Length == 0 ? text[c] : (char)(text[c] ^ key[c % key.Length]));
             Byte[] encoded = Encoding.ASCII.GetBytes(result.ToString());
             return Convert.ToBase64String(encoded);
         }

@@ -53,7 +53,7 @@ def login_ok(rest):
     if a.xor != "xor":
         return rest == plain
     key = a.password.encode("ascii", "replace")
-    xored = bytes(c ^ key[i % len(key)] for i, c in enumerate(plain))
+    xored = bytes(c ^ key[i % len(key)] for i, c in enumerate(plain)) if key else plain
     return rest == base64.b64encode(xored) + b"\0"
 
 

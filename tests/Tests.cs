@@ -121,6 +121,8 @@ namespace MultiDevice.Tests
                 Assert.Equal("Sw_on3abAB", Encoding.ASCII.GetString(device.Receive(ref from)));
                 udp.Switch(7075, IPAddress.Loopback, "Sw_off", 3, "ab", "AB", "⌘");
                 Assert.Equal("Sw_off3ICAAAA==\0", Encoding.ASCII.GetString(device.Receive(ref from)));
+                udp.Switch(7075, IPAddress.Loopback, "Sw_on", 3, "ab", "", "⌘");
+                Assert.Equal("Sw_on3YWI=\0", Encoding.ASCII.GetString(device.Receive(ref from)));
                 udp.Switch_all(7075, IPAddress.Loopback, "Sw", 0xA5, "ab", "AB", "");
                 Assert.Equal(new byte[] { (byte)'S', (byte)'w', 0xA5, (byte)'a', (byte)'b', (byte)'A', (byte)'B' }, device.Receive(ref from));
             }
