@@ -71,8 +71,8 @@ namespace MultiDevice
             public bool IO_Direction;
             public bool IO_State;
         }
-        public static Device[] Devices = new Device[20];
-        public static Device_Socket[] Sockets = new Device_Socket[20 * 8];
+        public static Device[] Devices = new Device[DevNo];
+        public static Device_Socket[] Sockets = new Device_Socket[DevNo * 8];
         public const byte DevNo = 20;
         public static string[] File_Time_Array = new string[DevNo];
         public static string[,] Array_Time = new string[3600, DevNo];
@@ -153,7 +153,7 @@ namespace MultiDevice
                 return;
             }
 
-            for (byte x = 0; x < 20; x++)
+            for (byte x = 0; x < DevNo; x++)
             {
                 if (Devices[x].Host_Name == null)
                 {
@@ -162,7 +162,7 @@ namespace MultiDevice
                 }
             }
 
-            for (byte x = 0; x < 20; x++)
+            for (byte x = 0; x < DevNo; x++)
             {
                 if (Devices[x].Host_Name == buf_split[1])
                 {
