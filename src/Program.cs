@@ -110,9 +110,7 @@ namespace MultiDevice
                     {
                         try
                         {
-                            UdpReceiveResult receivedResults = await listener.ReceiveAsync();
-                            byte[] receivedString = receivedResults.Buffer;
-                            Parse_Answer(receivedString);
+                            Parse_Answer((await listener.ReceiveAsync()).Buffer);
                         }
                         catch
                         {
@@ -126,12 +124,12 @@ namespace MultiDevice
                 // ignored
             }
         }
-        private void Parse_Answer(byte[] receivedString)
+        private void Parse_Answer(byte[] received)
         {
             byte v = 0;
             bool New_v = true;
 
-            buf_split = Encoding.UTF8.GetString(receivedString).Split(':');
+            buf_split = Encoding.UTF8.GetString(received).Split(':');
 
             if (buf_split[0] != "NET-PwrCtrl")
                 return;
@@ -176,7 +174,7 @@ namespace MultiDevice
                 return;
 
             if (New_v)
-                Debug.WriteLine(Encoding.UTF8.GetString(receivedString));
+                Debug.WriteLine(Encoding.UTF8.GetString(received));
 
             Received = true;
 
@@ -221,9 +219,7 @@ namespace MultiDevice
                     Sockets[i + v * 8].IO_State = Convert.ToBoolean(short.Parse(IO_split[2]));
                 }
 
-                string temp;
-                temp = buf_split[24].Remove(buf_split[24].Length - 2);
-                Devices[v].Temperatur = Convert.ToSingle(temp, CultureInfo.InvariantCulture);
+                Devices[v].Temperatur = Convert.ToSingle(buf_split[24].Remove(buf_split[24].Length - 2), CultureInfo.InvariantCulture);
                 Devices[v].FirmWare = buf_split[25];
 
                 if (buf_split.Length > 26)
